@@ -1132,6 +1132,10 @@ public class AiBotController : NetworkBehaviour
 
     public void Setup(Team team)
     {
+        aiTeam = team;
+        RefreshAiPucks();
+        isEnabled = true;
+        enabled = true;
     }
 
     void RefreshAiPucks()

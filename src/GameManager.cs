@@ -19,8 +19,11 @@ public class GameManager : NetworkBehaviour
 
     public int turnTimer = 10;
     [SyncVar] public bool m_isMoving = false;
+    public bool Networkm_isMoving { get => m_isMoving; set => SetSyncVar(ref m_isMoving, value); }
     [SyncVar(hook = nameof(OnGameStartedChanged))] public bool gameStarted = false;
+    public bool NetworkgameStarted { get => gameStarted; set => SetSyncVar(ref gameStarted, value, OnGameStartedChanged); }
     [SyncVar] public bool isGameEnded = false;
+    public bool NetworkisGameEnded { get => isGameEnded; set => SetSyncVar(ref isGameEnded, value); }
 
     /// <summary>Set from next LevelLoadManager scene before client connects; cleared on main menu / disconnect.</summary>
     public static Team MyTeam { get; set; } = Team.Red;
@@ -875,6 +878,7 @@ public class GameManager : NetworkBehaviour
     [SyncVar(hook = nameof(OnSelectedPuckChanged))]
     [SerializeField]
     private Puck selectedPuck;
+    public Puck NetworkselectedPuck { get => selectedPuck; set => SetSyncVar(ref selectedPuck, value, OnSelectedPuckChanged); }
 
     /// <summary>
     /// The currently selected puck (where applicable).
@@ -1047,9 +1051,11 @@ public class GameManager : NetworkBehaviour
 
     [SyncVar(hook = nameof(OnSelectedTeamChanged))]
     public Team SelectedTeam = Team.Red;
+    public Team NetworkSelectedTeam { get => SelectedTeam; set => SetSyncVar(ref SelectedTeam, value, OnSelectedTeamChanged); }
 
     [SyncVar]
     public float turnTimerCounter = 0;
+    public float NetworkturnTimerCounter { get => turnTimerCounter; set => SetSyncVar(ref turnTimerCounter, value); }
 
     public Rigidbody2D ball;
 
@@ -1061,12 +1067,15 @@ public class GameManager : NetworkBehaviour
 
     [SyncVar(hook = nameof(OnScoreChanged))]
     public int redScore = 0;
+    public int NetworkredScore { get => redScore; set => SetSyncVar(ref redScore, value, OnScoreChanged); }
 
     [SyncVar(hook = nameof(OnScoreChanged))]
     public int blueScore = 0;
+    public int NetworkblueScore { get => blueScore; set => SetSyncVar(ref blueScore, value, OnScoreChanged); }
 
     [SyncVar]
     public int hitCounter = 0;
+    public int NetworkhitCounter { get => hitCounter; set => SetSyncVar(ref hitCounter, value); }
 
     [Header("Effects")]
     public ParticleSystem[] redGoalEffects;
@@ -1804,7 +1813,7 @@ public class GameManager : NetworkBehaviour
         {
             foreach (var puck in pucks)
             {
-                puck.Reset(smoothTime: smoothTime);
+                puck.Reset(duration: smoothTime);
             }
         }
         

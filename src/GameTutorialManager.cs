@@ -34,14 +34,14 @@ public class GameTutorialManager : MonoBehaviour
 
     private void Awake()
     {
-        tutorialModeEnabled = false;
+        tutorialModeEnabled = tutorialModeTrigger;
         tutorialModeTrigger = false;
         HideIntroImmediate(intro_shoot);
         HideIntroImmediate(intro_goal);
-        // Disabled until a launch turns it on, so Start and the team-change hook do not run in
-        // ordinary scenes. Both static flags are also reset here, so a flag left over from a
-        // previous scene never carries into this one.
-        enabled = false;
+        // On only when PrepareLaunch raised the trigger before this load. The trigger is taken
+        // here once, so an ordinary Game scene load stays off and Start and the team-change hook
+        // do not run there.
+        enabled = tutorialModeEnabled;
     }
 
     private void OnEnable()

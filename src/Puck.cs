@@ -11,6 +11,7 @@ public class Puck : NetworkBehaviour
 	[HideInInspector] public Rigidbody2D rb;
 	private Collider2D col;
 	[SyncVar] public bool isSelected;
+	public bool NetworkisSelected { get => isSelected; set => SetSyncVar(ref isSelected, value); }
 	public LineRenderer lineRenderer;
 	[SyncVar] public Team team;
 	public GameObject redTeamMarker;

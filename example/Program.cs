@@ -1,0 +1,10 @@
+using UnityEngine;
+
+class Program
+{
+    static void Main(string[] args)
+    {
+        GameScenes.Register();
+        Player.Run(args);
+    }
+}

@@ -1,0 +1,35 @@
+// Stand-in for the engine's layer masks (UnityEngine.LayerMask): the built-in layer names; a name not yet known gets
+// the next free user layer (8..31), standing in for the project's layer settings.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct LayerMask
+    {
+        static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
+        public int m_Mask;
+        public int value { get => m_Mask; set => m_Mask = value; }
+
+        public static implicit operator int(LayerMask m) => m.m_Mask;
+        public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
+
+        public static int NameToLayer(string layerName)
+        {
+            if (string.IsNullOrEmpty(layerName)) return -1;
+            int i = names.IndexOf(layerName);
+            if (i >= 0) return i;
+            if (names.Count >= 32) return -1;
+            names.Add(layerName);
+            return names.Count - 1;
+        }
+        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
+        public static int GetMask(params string[] layerNames)
+        {
+            int m = 0;
+            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
+            return m;
+        }
+    }
+}
