@@ -1,7 +1,6 @@
 // Stand-in for the engine's Application, Debug (to standard output) and the attributes the project puts on its classes and fields.
 using System;
 using System.IO;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -35,7 +34,7 @@ namespace UnityEngine
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             var h = logMessageReceived;
-            if (h == null || t_inCallback || Thread.CurrentThread.ManagedThreadId != Engine.s_mainThread) return;
+            if (h == null || t_inCallback) return;
             t_inCallback = true;
             try { h(condition, stackTrace, type); } catch { } finally { t_inCallback = false; }
         }

@@ -83,7 +83,6 @@ namespace UnityEngine
         internal static readonly List<(string name, Action build)> s_scenes = new List<(string, Action)>();
         internal static SceneData s_activeScene = new SceneData();
         internal static int s_building;
-        internal static int s_mainThread = Thread.CurrentThread.ManagedThreadId;
         static int s_io;
 
         public static void BeginIO() => Interlocked.Increment(ref s_io);
@@ -404,7 +403,6 @@ namespace UnityEngine
             s_gameObjects.Clear(); s_behaviours.Clear(); s_coroutines.Clear(); s_pendingStart.Clear();
             s_destroyQueue.Clear(); s_pendingLoads.Clear();
             s_activeScene = new SceneData();
-            s_mainThread = Thread.CurrentThread.ManagedThreadId;
             Time.Reset(realTime);
         }
     }

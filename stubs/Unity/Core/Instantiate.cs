@@ -15,6 +15,8 @@ namespace UnityEngine
 
         static bool IsBcl(Type t) => t.Assembly == typeof(object).Assembly || (t.Namespace ?? "").StartsWith("System");
 
+        static bool IsEvent(Type t) { for (; t != null; t = t.BaseType) if (t.FullName == "UnityEngine.Events.UnityEventBase") return true; return false; }
+
         internal static bool IsSerialized(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized
             && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
@@ -113,10 +115,12 @@ namespace UnityEngine
                 return arr;
             }
             bool collection = t.IsGenericType && t.Namespace == "System.Collections.Generic";
-            bool engineValue = t.Assembly == s_engine && (t.Namespace == "UnityEngine.Events" || t.IsSerializable || t.Name == "AnimationCurve");
+            bool engineValue = t.Assembly == s_engine && !typeof(YieldInstruction).IsAssignableFrom(t)
+                && t.Namespace != "Mirror" && t.Namespace != "DG.Tweening" && t.Namespace != "UnityEngine.Networking";
             bool projectValue = !IsBcl(t) && t.Assembly != s_engine && t.IsSerializable;
             if (!collection && !engineValue && !projectValue) return v;
             object copy;
+            if (IsEvent(t)) { copy = Activator.CreateInstance(t, true); map[v] = copy; return copy; }
             try { copy = Activator.CreateInstance(t, true); }
             catch { copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
             map[v] = copy;

@@ -29,15 +29,14 @@ namespace UnityEngine
             while (!QuitRequested)
             {
                 double interval = 1.0 / (Application.targetFrameRate > 0 ? Application.targetFrameRate : 60);
+                double start = clock.Elapsed.TotalSeconds;
+                Engine.Frame(last < 0 ? (float)interval : (float)Math.Min(start - last, 1.0 / 3.0));
+                last = start;
                 while (!QuitRequested && clock.Elapsed.TotalSeconds >= s_consoleWaitUntil && s_lines.TryDequeue(out var line))
                 {
                     var output = RunLine(line, true);
                     if (output.Length > 0) { Console.Out.Write(output); Console.Out.Flush(); }
                 }
-                if (QuitRequested) break;
-                double start = clock.Elapsed.TotalSeconds;
-                Engine.Frame(last < 0 ? (float)interval : (float)Math.Min(start - last, 1.0 / 3.0));
-                last = start;
                 double sleep = start + interval - clock.Elapsed.TotalSeconds;
                 if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
             }
