@@ -96,6 +96,9 @@ public static class GameScene
         var aiGo = new GameObject("AiBot");
         aiGo.AddComponent<NetworkIdentity>();
         var ai = aiGo.AddComponent<AiBotController>();
+        // The CPU's wait and its three previews fit in one turn of GameManager.turnTimer (10 s).
+        ai.aiTurnDelay = 1.5f;
+        ai.trajectoryPreviewDuration = 1f;
 
         var textEmotePrefab = BuildTextEmotePrefab();
         var canvas = BuildGameCanvas(gm, textEmotePrefab, flip);

@@ -62,11 +62,9 @@ namespace UnityEngine
     internal sealed class SceneData
     {
         internal static readonly SceneData Prefab = new SceneData { name = "Prefabs", buildIndex = -1 };
-        internal static readonly SceneData DontDestroy = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1, loaded = true };
-        static int s_handles;
+        internal static readonly SceneData DontDestroy = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1 };
         internal string name = "";
-        internal int buildIndex = -1, handle = ++s_handles;
-        internal bool loaded;
+        internal int buildIndex = -1;
     }
 
     public static class Engine
@@ -366,9 +364,8 @@ namespace UnityEngine
             foreach (var go in s_gameObjects.ToArray())
                 if (!go.m_destroyed && go.transform.m_parent == null && go.m_scene != SceneData.DontDestroy && go.m_scene != SceneData.Prefab)
                     DestroyNow(go);
-            s_activeScene.loaded = false;
             var (name, build) = s_scenes[index];
-            s_activeScene = new SceneData { name = name, buildIndex = index, loaded = true };
+            s_activeScene = new SceneData { name = name, buildIndex = index };
             s_building++;
             try { build?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
@@ -418,9 +415,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(SceneData data) { m_data = data; }
         public string name => m_data?.name;
         public int buildIndex => m_data?.buildIndex ?? -1;
-        public bool isLoaded => m_data != null && m_data.loaded;
-        public int handle => m_data?.handle ?? 0;
-        public bool IsValid() => m_data != null;
     }
 
     public static class SceneManager

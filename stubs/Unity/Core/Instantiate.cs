@@ -22,7 +22,7 @@ namespace UnityEngine
             && (f.IsPublic || f.IsDefined(typeof(SerializeField), false))
             && !typeof(Delegate).IsAssignableFrom(f.FieldType);
 
-        internal static Object Instantiate(Object original, Transform parent, bool hasParent, Vector3? pos, Quaternion? rot)
+        internal static Object Instantiate(Object original, Transform parent, bool hasParent)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             if (!(original is GameObject) && !(original is Component))
@@ -52,7 +52,6 @@ namespace UnityEngine
                 root.transform.m_pos = srcGo.transform.position;
                 root.transform.m_rot = srcGo.transform.rotation;
             }
-            if (pos.HasValue) { root.transform.position = pos.Value; root.transform.rotation = rot.Value; }
             Engine.Refresh(root);
             return original is GameObject ? root : (Object)map[original];
         }

@@ -33,9 +33,8 @@ namespace UnityEngine
 
         internal Object ShallowCopy() { var c = (Object)MemberwiseClone(); c.m_id = Interlocked.Increment(ref s_nextId); c.m_destroyed = false; return c; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, true, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Instantiate(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, true);
 
         public static void Destroy(Object obj) { if (obj) Engine.s_destroyQueue.Add(obj); }
 

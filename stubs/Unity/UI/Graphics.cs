@@ -123,7 +123,8 @@ namespace UnityEngine
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = rect.InverseTransformPoint(new Vector3(screenPoint.x, screenPoint.y, rect.position.z));
-            return true;
+            Vector3 s = rect.lossyScale;
+            return s.x != 0f && s.y != 0f;
         }
     }
 }
