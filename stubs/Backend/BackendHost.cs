@@ -325,7 +325,8 @@ public static class BackendHost
         id = u.Id, username = u.Username, email = u.Email, cc = u.Cc, rc = u.Rc, created_at = Iso(u.CreatedAt), last_logged_at = Iso(u.LastLoggedAt)
     };
 
-    static int PackRc(string pack) => pack == "usd_5" ? 500 : pack == "usd_20" ? 2000 : pack == "usd_50" ? 5000 : 0;
+    // RC is kept in coins, four to one RC ($1 = 1 RC): usd_5 gives 20 coins.
+    static int PackRc(string pack) => pack == "usd_5" ? 20 : pack == "usd_20" ? 80 : pack == "usd_50" ? 200 : 0;
 
     static IResult Ok(object o) => Results.Json(o, Json);
     static IResult Fail(int code, string error) => Results.Json(new { ok = false, error }, Json, statusCode: code);
