@@ -409,7 +409,7 @@ public class CardCarousel : MonoBehaviour
 		if (baseScales.ContainsKey(item))
 			return;
 
-		baseScales[item] = source != null ? source.localScale : item.localScale;
+		baseScales[item] = source != null ? baseScales[source] : item.localScale;
 	}
 
 	private void SetItemTransform(RectTransform item, float xOffset)

@@ -196,6 +196,7 @@ public static class BackendHost
                 string winner = Str(b, "winner");
                 if (winner != "red" && winner != "blue")
                     return Fail(400, "winner must be red or blue");
+                m.WinnerBody = b.ToJsonString();
                 bool forfeit = Bool(b, "forfeit");
                 bool redWins = winner == "red";
                 m.Settled = true;

@@ -15,7 +15,7 @@ public class BackendState
     public class Match
     {
         public int Id, RedId, BlueId, Port, EntryFee, Prize, Status, WinnerId;
-        public string RedJoinedAt, BlueJoinedAt;
+        public string RedJoinedAt, BlueJoinedAt, WinnerBody;
         public bool Collected, Settled;
     }
 

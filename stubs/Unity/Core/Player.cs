@@ -133,7 +133,12 @@ namespace UnityEngine
             foreach (var g in candidates.OrderBy(g => g.activeInHierarchy ? 0 : 1).ToList())
             {
                 if (i == parts.Length - 1) return g;
-                var r = Search(g.transform.m_children.Select(c => c.m_go).Where(c => c.m_name == parts[i + 1]), parts, i + 1);
+                // "Name[n]" is the n-th (from 0) of the children sharing that name, as PathOf prints it.
+                var m = System.Text.RegularExpressions.Regex.Match(parts[i + 1], @"^(.*)\[(\d+)\]$");
+                var kids = g.transform.m_children.Select(c => c.m_go);
+                var r = m.Success
+                    ? Search(kids.Where(c => c.m_name == m.Groups[1].Value).Skip(int.Parse(m.Groups[2].Value)).Take(1), parts, i + 1)
+                    : Search(kids.Where(c => c.m_name == parts[i + 1]), parts, i + 1);
                 if (r != null) return r;
             }
             return null;
@@ -143,7 +148,11 @@ namespace UnityEngine
         {
             if (go == null) return null;
             var names = new List<string>();
-            for (var t = go.transform; t != null; t = t.m_parent) names.Insert(0, t.m_go.m_name);
+            for (var t = go.transform; t != null; t = t.m_parent)
+            {
+                int n = t.m_parent == null ? 0 : t.m_parent.m_children.TakeWhile(c => c != t).Count(c => c.m_go.m_name == t.m_go.m_name);
+                names.Insert(0, n > 0 ? $"{t.m_go.m_name}[{n}]" : t.m_go.m_name);
+            }
             return string.Join("/", names);
         }
 

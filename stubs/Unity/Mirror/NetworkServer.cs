@@ -186,7 +186,7 @@ namespace Mirror
                 }
                 catch (Exception e)
                 {
-                    Debug.LogError($"Mirror: exception in a callback of {b.name}: {e}");
+                    Debug.LogException(e, b);
                 }
             }
         }
