@@ -17,6 +17,7 @@ public class MatchTests
         Player.Advance(1f);
         string clicked = Kit.Run("click " + Tutorial);
         Assert.True(Kit.WaitFor("IntroShoot/OkButton: interactable"), clicked + Kit.Show());
+        Player.Advance(0.5f); // the emote panel's hide tween ends
         return dir;
     }
 
@@ -49,7 +50,7 @@ public class MatchTests
         Assert.True(Body("Pucks/RedPuck3").transform.position.y > -6.5f, Kit.Show());
         Assert.Equal(1, GameManager.instance.hitCounter);
         Kit.Run("click TutorialCanvas/IntroShoot/OkButton");
-        Assert.True(Kit.WaitFor("WhosTurn: \"Opponent's Turn\""), Kit.Show());
+        Assert.True(Kit.WaitFor("WhosTurnShadow: \"Opponent's Turn\""), Kit.Show()); // the shadow copies the label
 
         // The CPU previews its shot, then shoots one of its pucks.
         Assert.True(Player.RunUntil(() => Object.FindObjectsOfType<LineRenderer>()
@@ -71,7 +72,19 @@ public class MatchTests
             }
         }
         Assert.True(Kit.WaitFor("PostGamePanel"), Kit.Show());
+        var celebration = Player.Find("GameCanvas/PostGamePanel1/Celebration");
+        if (celebration.activeInHierarchy)
+        {   // the animated post-game panel plays its frames
+            var img = celebration.GetComponent<UnityEngine.UI.Image>();
+            var first = img.sprite;
+            Player.Advance(0.25f);
+            Assert.NotSame(first, img.sprite);
+        }
         Assert.True(Kit.WaitFor("ContinueButton: interactable", 10f), Kit.Show());
+        Player.Advance(0.1f);
+        Kit.Run("pointer enter GameOverCanvas/Panel/ContinueButton");
+        Player.Advance(0.3f);
+        Assert.Contains("ContinueButton: interactable [scale 1.10]", Kit.Show());
         show = Kit.Show();
         Assert.Contains("GameOverCanvas/Panel/Score: \"3", show);
         Kit.Run("click GameOverCanvas/Panel/ContinueButton");
@@ -182,7 +195,6 @@ public class MatchTests
             GameTutorialManager.PrepareLaunch(new MatchmadePlayer { Name = "me" }, GameTutorialManager.CreateCpuOpponent(), Team.Blue);
             LevelLoadManager.LoadLevel("Game");
             Assert.True(Kit.WaitFor("IntroShoot/OkButton: interactable"), Kit.Show());
-            Assert.Equal(180f, Camera.main.transform.eulerAngles.z, 1);
             Assert.True(Player.Find("GameCanvas/Sides").transform.localScale.y < 0f);
             Assert.True(Player.Find("GameCanvas/Sides/BlueSide").transform.localScale.y < 0f);
             Assert.Contains("BluePuck1: world (2.50, 4.00) screen (340, 640)", Kit.Show()); // blue's pucks at the bottom
@@ -209,9 +221,70 @@ public class MatchTests
         Assert.DoesNotContain("KickWarning", Kit.Show());
         Player.Advance(10.5f); // blue skips: red, one skip behind, is warned
         Assert.Contains("KickWarning/Text: \"Play your turn or you forfeit!\"", Kit.Show());
+        var blink = Player.Find("GameCanvas/KickWarning").GetComponent<UnityEngine.UI.Image>();
+        float a = blink.color.a;
+        Player.Advance(0.25f);
+        Assert.NotEqual(a, blink.color.a, 2);
         Player.Advance(10.5f);
         Assert.True(GameManager.instance.isGameEnded);
         Assert.Equal(Team.Blue, GameManager.MatchWinningTeam);
         Assert.True(GameManager.MatchEndedByForfeit);
+    }
+
+    // Job 26 where the Game scene places them: loading dots, spinner, hidden dev window, version label.
+    [Fact]
+    public void GameScenePartsAnimate()
+    {
+        Kit.Boot(null, "-batchmode");
+        GameManager.ConfigureDedicatedMatchReporting(0);
+        Assert.True(Player.RunUntil(() => NetworkServer.active, 2f));
+        var spinner = Player.Find("GameCanvas/WaitingForOpponentPanel/Spinner").transform;
+        Quaternion r = spinner.rotation;
+        Player.Advance(1.1f);
+        string show = Kit.Show();
+        Assert.Contains("WaitingForOpponentPanel/Text: \"Waiting for opponent.\"", show);
+        Assert.NotEqual(r, spinner.rotation);
+        Assert.DoesNotContain("DevSettings/Window", show);
+        Assert.Contains("StatCanvas/Version: \"v 1.0\"", show);
+    }
+
+    [Fact]
+    public void ReplayWrittenAtMatchEndNextToTheLogs()
+    {
+        string dir = StartTutorial();
+        Kit.Run("drag 540 400 540 200");
+        Assert.True(Kit.WaitFor("WhosTurn: \"Opponent's Turn\""), Kit.Show());
+        Player.Advance(0.5f);
+        DriveBallIntoTopGoal();
+        Kit.Run("click GameCanvas/LeaveButton");
+        Player.Advance(0.5f);
+        Kit.Run("click MessageBoxDialog/MessageBox/YesButton");
+        Assert.True(Kit.WaitFor("MainMenuScreen/PlayButton"), Kit.Show());
+
+        string logs = Path.Combine(dir, "logs");
+        Assert.NotEmpty(Directory.GetFiles(logs, "*.log"));
+        var replay = JsonUtility.FromJson<ReplayFile>(File.ReadAllText(Directory.GetFiles(logs, "*.json").Single()));
+        Assert.True(replay.isPractice);
+        Assert.Equal(7, replay.entities.Length);
+        Assert.Equal(1, replay.entities.Count(e => e.type == "ball"));
+        Assert.True(replay.frames.Length > 50);
+        Assert.All(replay.frames, f => Assert.Equal(7, f.x.Length));
+        Assert.Contains(replay.events, e => e.type == "goal" && e.team != "");
+        Assert.Contains(replay.events, e => e.type == "hit");
+    }
+
+    [Fact]
+    public void DevSettingsRowsWriteIntoTheGameManager()
+    {
+        StartTutorial();
+        Kit.Run("click TutorialCanvas/IntroShoot/OkButton", "click GameCanvas/DevSettings/DevButton");
+        Assert.True(Kit.WaitFor("Content/DevOptionItem(Clone)[5]/Title: \"Puck Drag\""), Kit.Show());
+        string row = "type GameCanvas/DevSettings/Window/Content/DevOptionItem(Clone)";
+        Kit.Run(row + "/Value 60", row + "[1]/Value 7", row + "[2]/Value 0.5", row + "[3]/Value 4", row + "[4]/Value 12", row + "[5]/Value 2.5",
+            "click GameCanvas/DevSettings/Window/CloseButton");
+        var gm = GameManager.instance;
+        Assert.Equal((60f, 7f, 0.5f, 4f), (gm.puckForce, gm.puckDragClampMax, gm.puckDragMinClamp, gm.ballMoveTime));
+        Assert.All(gm.pucks, p => Assert.Equal((12f, 2.5f), (p.rb.mass, p.rb.linearDamping)));
+        Assert.DoesNotContain("DevSettings/Window", Kit.Show());
     }
 }

@@ -234,7 +234,7 @@ namespace UnityEngine
                 if (mb.m_running && mb.m_started && !mb.m_destroyed) Call(mb, message);
         }
 
-        static void RunStarts()
+        internal static void RunStarts()
         {
             while (s_pendingStart.Count > 0)
             {

@@ -186,6 +186,7 @@ namespace UnityEngine
                         Application.Quit();
                         break;
                     case "click": case "type": case "tap": case "drag": case "pointer": case "show":
+                        Engine.RunStarts(); // input is handled after the Start of what a load just built, as in the engine
                         if (!UnityEngine.EventSystems.ConsoleUI.Execute(cmd, args, output)) output.WriteLine("unknown command: " + cmd);
                         break;
                     case "join": case "leave":
