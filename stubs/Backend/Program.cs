@@ -7,7 +7,7 @@ public static class Program
 {
     public static void Main(string[] args)
     {
-        int port = 5080, entryFee = 10, prize = 18;
+        int port = 5080;
         string secret = "dev-secret", version = "", error = "", warning = "";
         for (int i = 0; i + 1 < args.Length; i++)
         {
@@ -19,11 +19,9 @@ public static class Program
                 case "--version": version = v; i++; break;
                 case "--error": error = v; i++; break;
                 case "--warning": warning = v; i++; break;
-                case "--entry-fee": entryFee = int.Parse(v); i++; break;
-                case "--prize": prize = int.Parse(v); i++; break;
             }
         }
-        WebApplication app = BackendHost.Start(port, secret, version, error, warning, entryFee, prize, logRequests: true);
+        WebApplication app = BackendHost.Start(port, secret, version, error, warning, logRequests: true);
         Console.WriteLine("Servers stand-in listening on http://127.0.0.1:" + port + " (Ctrl+C to stop)");
         app.WaitForShutdown();
     }
