@@ -56,7 +56,10 @@ public class DedicatedServerTests : IDisposable
     {
         var m = NewMatch(redRc: 5);
         string dir = BootServer(m);
-        Kit.Run("join red", "join blue");
+        // Red's join report is answered before blue joins, so blue's report is the collect attempt.
+        Kit.Run("join red");
+        Player.Step();
+        Kit.Run("join blue");
         Player.Advance(2f);
         Assert.False(GameManager.instance.gameStarted);
         Assert.False(m.Collected);

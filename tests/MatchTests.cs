@@ -261,9 +261,11 @@ public class MatchTests
         Kit.Run("click MessageBoxDialog/MessageBox/YesButton");
         Assert.True(Kit.WaitFor("MainMenuScreen/PlayButton"), Kit.Show());
 
-        string logs = Path.Combine(dir, "logs");
-        Assert.NotEmpty(Directory.GetFiles(logs, "*.log"));
-        var replay = JsonUtility.FromJson<ReplayFile>(File.ReadAllText(Directory.GetFiles(logs, "*.json").Single()));
+        // The practice replay sits beside this match's log file, with the same name.
+        string log = Logger.instance.LogFilePath;
+        Assert.Equal(Path.Combine(dir, "logs"), Path.GetDirectoryName(log));
+        Assert.True(File.Exists(log));
+        var replay = JsonUtility.FromJson<ReplayFile>(File.ReadAllText(Path.ChangeExtension(log, ".json")));
         Assert.True(replay.isPractice);
         Assert.Equal(7, replay.entities.Length);
         Assert.Equal(1, replay.entities.Count(e => e.type == "ball"));

@@ -17,13 +17,12 @@ public static class BackendHost
     static readonly JsonSerializerOptions Json = new JsonSerializerOptions { PropertyNamingPolicy = null };
 
     // Starts the stand-in in-process on 127.0.0.1:port; its state is app.Services.GetRequiredService<BackendState>().
-    public static WebApplication Start(int port, string secret = "dev-secret", string version = "", string errorMsg = "", string warningMsg = "",
-        int entryFee = 10, int rcPrize = 18, bool logRequests = false)
+    public static WebApplication Start(int port, string secret = "dev-secret", string version = "", string errorMsg = "", string warningMsg = "", bool logRequests = false)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = new string[0] });
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
-        var s = new BackendState { Secret = secret, Version = version ?? "", ErrorMsg = errorMsg ?? "", WarningMsg = warningMsg ?? "", EntryFee = entryFee, RcPrize = rcPrize };
+        var s = new BackendState { Secret = secret, Version = version, ErrorMsg = errorMsg, WarningMsg = warningMsg };
         builder.Services.AddSingleton(s);
         var app = builder.Build();
 

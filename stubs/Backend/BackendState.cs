@@ -25,7 +25,7 @@ public class BackendState
     public bool PurchasesPaid;
 
     public string Secret, Version, ErrorMsg, WarningMsg, ReopenPassword = "reopen-pass";
-    public int EntryFee, RcPrize;
+    public int EntryFee = 10, RcPrize = 18;
     public readonly List<User> Users = new List<User>();
     public readonly List<Match> Matches = new List<Match>();
     public readonly List<int> Queue = new List<int>();

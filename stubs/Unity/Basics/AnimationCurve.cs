@@ -16,13 +16,7 @@ namespace UnityEngine
     public class AnimationCurve
     {
         Keyframe[] _keys;
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public Keyframe[] keys
-        {
-            get => (Keyframe[])_keys.Clone();
-            set { _keys = (Keyframe[])(value ?? new Keyframe[0]).Clone(); Array.Sort(_keys, (a, b) => a.time.CompareTo(b.time)); }
-        }
-        public int length => _keys.Length;
+        public AnimationCurve(params Keyframe[] keys) { _keys = keys; Array.Sort(_keys, (a, b) => a.time.CompareTo(b.time)); }
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {

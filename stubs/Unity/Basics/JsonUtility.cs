@@ -15,31 +15,22 @@ namespace UnityEngine
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
             var sb = new StringBuilder();
-            WriteObject(sb, obj, obj.GetType(), prettyPrint, 0);
+            WriteObject(sb, obj, obj.GetType());
             return sb.ToString();
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return null;
+            if (string.IsNullOrEmpty(json)) return default;
             var root = Parse(json);
             if (root.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-            object o = New(type);
-            Fill(o, type, root);
-            return o;
-        }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            var root = Parse(json);
-            if (root.ValueKind != JsonValueKind.Object) throw new ArgumentException("JSON must represent an object type.");
-            Fill(objectToOverwrite, objectToOverwrite.GetType(), root);
+            object o = New(typeof(T));
+            Fill(o, typeof(T), root);
+            return (T)o;
         }
 
         static JsonElement Parse(string json)
@@ -79,7 +70,7 @@ namespace UnityEngine
         }
 
         // ---- writing ----
-        static void WriteObject(StringBuilder sb, object o, Type t, bool pretty, int depth)
+        static void WriteObject(StringBuilder sb, object o, Type t)
         {
             sb.Append('{');
             bool first = true;
@@ -87,16 +78,14 @@ namespace UnityEngine
             {
                 if (!first) sb.Append(',');
                 first = false;
-                if (pretty) sb.Append('\n').Append(' ', (depth + 1) * 4);
                 WriteString(sb, f.Name);
-                sb.Append(pretty ? ": " : ":");
-                WriteValue(sb, f.GetValue(o), f.FieldType, pretty, depth + 1);
+                sb.Append(':');
+                WriteValue(sb, f.GetValue(o), f.FieldType);
             }
-            if (pretty && !first) sb.Append('\n').Append(' ', depth * 4);
             sb.Append('}');
         }
 
-        static void WriteValue(StringBuilder sb, object v, Type t, bool pretty, int depth)
+        static void WriteValue(StringBuilder sb, object v, Type t)
         {
             if (t == typeof(string)) WriteString(sb, (string)v ?? "");
             else if (t == typeof(bool)) sb.Append((bool)v ? "true" : "false");
@@ -115,13 +104,11 @@ namespace UnityEngine
                     {
                         if (!first) sb.Append(',');
                         first = false;
-                        if (pretty) sb.Append('\n').Append(' ', (depth + 1) * 4);
-                        WriteValue(sb, e, et, pretty, depth + 1);
+                        WriteValue(sb, e, et);
                     }
-                if (pretty && !first) sb.Append('\n').Append(' ', depth * 4);
                 sb.Append(']');
             }
-            else WriteObject(sb, v ?? New(t), t, pretty, depth);
+            else WriteObject(sb, v ?? New(t), t);
         }
 
         static string Num(float f) => float.IsFinite(f) ? f.ToString("R", Inv) : "0";

@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         static readonly List<string> names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
         public int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
 
         public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int i) => new LayerMask { m_Mask = i };
@@ -23,13 +22,6 @@ namespace UnityEngine
             if (names.Count >= 32) return -1;
             names.Add(layerName);
             return names.Count - 1;
-        }
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
         }
     }
 }

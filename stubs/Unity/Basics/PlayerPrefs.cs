@@ -36,12 +36,9 @@ namespace UnityEngine
 
         static void Remove(string key) { strings.Remove(key); ints.Remove(key); floats.Remove(key); }
 
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) { lock (gate) { Load(); return strings.TryGetValue(key, out var v) ? v : defaultValue; } }
-        public static int GetInt(string key, int defaultValue = 0) { lock (gate) { Load(); return ints.TryGetValue(key, out var v) ? v : defaultValue; } }
         public static float GetFloat(string key, float defaultValue = 0f) { lock (gate) { Load(); return floats.TryGetValue(key, out var v) ? v : defaultValue; } }
         public static void SetString(string key, string value) { lock (gate) { Load(); Remove(key); strings[key] = value ?? ""; } }
-        public static void SetInt(string key, int value) { lock (gate) { Load(); Remove(key); ints[key] = value; } }
         public static void SetFloat(string key, float value) { lock (gate) { Load(); Remove(key); floats[key] = value; } }
         public static bool HasKey(string key) { lock (gate) { Load(); return strings.ContainsKey(key) || ints.ContainsKey(key) || floats.ContainsKey(key); } }
         public static void DeleteKey(string key) { lock (gate) { Load(); Remove(key); } }

@@ -13,8 +13,8 @@ namespace UnityEngine.Networking
 {
     public class UnityWebRequest : IDisposable
     {
-        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST", kHttpVerbPUT = "PUT", kHttpVerbDELETE = "DELETE", kHttpVerbHEAD = "HEAD";
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public const string kHttpVerbGET = "GET", kHttpVerbPOST = "POST";
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
         readonly List<KeyValuePair<string, string>> headers = new List<KeyValuePair<string, string>>();
@@ -30,7 +30,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public bool isDone => done;
 
-        public UnityWebRequest() : this(null, kHttpVerbGET) { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler) : this(url, method)
         {
@@ -101,11 +100,7 @@ namespace UnityEngine.Networking
             }
         }
 
-        public void Dispose()
-        {
-            uploadHandler?.Dispose();
-            downloadHandler?.Dispose();
-        }
+        public void Dispose() { }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -115,11 +110,9 @@ namespace UnityEngine.Networking
         public override bool isDone => webRequest.isDone;
     }
 
-    public abstract class UploadHandler : IDisposable
+    public abstract class UploadHandler
     {
         public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-        public void Dispose() { }
     }
 
     public class UploadHandlerRaw : UploadHandler
@@ -127,11 +120,10 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { this.data = data; }
     }
 
-    public abstract class DownloadHandler : IDisposable
+    public abstract class DownloadHandler
     {
         public byte[] data { get; internal set; }
         public string text => data == null ? "" : Encoding.UTF8.GetString(data);
-        public void Dispose() { }
     }
 
     public class DownloadHandlerBuffer : DownloadHandler { }

@@ -28,43 +28,37 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal bool m_done;
-        internal float m_progress;
         public virtual bool isDone => m_done;
-        public virtual float progress => m_progress;
-        public bool allowSceneActivation { get; set; } = true;
     }
 
     public static class Time
     {
-        internal static double s_time, s_unscaledTime, s_fixedTime, s_simClock;
+        internal static double s_time, s_fixedTime, s_simClock;
         internal static float s_delta, s_unscaledDelta;
         internal static bool s_inFixed;
         internal static Stopwatch s_realClock;
 
         public static float time => s_inFixed ? (float)s_fixedTime : (float)s_time;
         public static float deltaTime => s_inFixed ? fixedDeltaTime : s_delta;
-        public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDelta;
         public static float realtimeSinceStartup => s_realClock != null ? (float)s_realClock.Elapsed.TotalSeconds : (float)s_simClock;
         public static float fixedTime => (float)s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
 
         internal static void Reset(bool realTime)
         {
-            s_time = s_unscaledTime = s_fixedTime = s_simClock = 0; s_delta = s_unscaledDelta = 0; s_inFixed = false;
-            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0;
+            s_time = s_fixedTime = s_simClock = 0; s_delta = s_unscaledDelta = 0; s_inFixed = false;
+            fixedDeltaTime = 0.02f; frameCount = 0;
             s_realClock = realTime ? Stopwatch.StartNew() : null;
         }
     }
 
     internal sealed class SceneData
     {
-        internal static readonly SceneData Prefab = new SceneData { name = "Prefabs", buildIndex = -1 };
-        internal static readonly SceneData DontDestroy = new SceneData { name = "DontDestroyOnLoad", buildIndex = -1 };
+        internal static readonly SceneData Prefab = new SceneData { name = "Prefabs" };
+        internal static readonly SceneData DontDestroy = new SceneData { name = "DontDestroyOnLoad" };
         internal string name = "";
-        internal int buildIndex = -1;
     }
 
     public static class Engine
@@ -254,9 +248,8 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.s_unscaledDelta = dt;
-            Time.s_unscaledTime += dt;
             Time.s_simClock += dt;
-            Time.s_delta = dt * Time.timeScale;
+            Time.s_delta = dt;
             Time.s_time += Time.s_delta;
             RunStarts();
             float fdt = Time.fixedDeltaTime;
@@ -289,7 +282,6 @@ namespace UnityEngine
             while (s_pendingLoads.Count > 0)
             {
                 var (index, op) = s_pendingLoads[0];
-                if (op != null && !op.allowSceneActivation) { op.m_progress = 0.9f; break; }
                 s_pendingLoads.RemoveAt(0);
                 LoadNow(index, op);
             }
@@ -365,13 +357,13 @@ namespace UnityEngine
                 if (!go.m_destroyed && go.transform.m_parent == null && go.m_scene != SceneData.DontDestroy && go.m_scene != SceneData.Prefab)
                     DestroyNow(go);
             var (name, build) = s_scenes[index];
-            s_activeScene = new SceneData { name = name, buildIndex = index };
+            s_activeScene = new SceneData { name = name };
             s_building++;
             try { build?.Invoke(); }
             catch (Exception e) { Debug.LogException(e); }
             finally { s_building--; }
             RefreshAll();
-            if (op != null) { op.m_progress = 1f; op.m_done = true; }
+            if (op != null) op.m_done = true;
             SceneManager.RaiseLoaded(new Scene(s_activeScene));
         }
 
@@ -407,14 +399,13 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         readonly SceneData m_data;
         internal Scene(SceneData data) { m_data = data; }
         public string name => m_data?.name;
-        public int buildIndex => m_data?.buildIndex ?? -1;
     }
 
     public static class SceneManager

@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -58,7 +58,6 @@ namespace UnityEngine
         internal SceneData m_scene;
         Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             m_name = name;
@@ -70,7 +69,6 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => m_active;
@@ -120,12 +118,12 @@ namespace UnityEngine
         {
             inProgress.Add(type);
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                {
-                    if (req == null || req.IsAbstract || GetComponent(req) != null || inProgress.Exists(req.IsAssignableFrom)) continue;
-                    if (typeof(Transform).IsAssignableFrom(req)) { if (req == typeof(RectTransform)) MakeRect(); continue; }
-                    AddWithRequired(req, added, inProgress);
-                }
+            {
+                var req = rc.m_Type0;
+                if (req == null || req.IsAbstract || GetComponent(req) != null || inProgress.Exists(req.IsAssignableFrom)) continue;
+                if (typeof(Transform).IsAssignableFrom(req)) { if (req == typeof(RectTransform)) MakeRect(); continue; }
+                AddWithRequired(req, added, inProgress);
+            }
             var comp = (Component)Activator.CreateInstance(type, true);
             Attach(comp);
             added.Add(comp);
@@ -162,9 +160,7 @@ namespace UnityEngine
         internal GameObject m_go;
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.transform;
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.CompareTag(t);
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
         public T GetComponent<T>() => m_go.GetComponent<T>();
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
@@ -203,11 +199,6 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in Engine.s_coroutines) if (c.owner == (object)this && c.stack.Count > 0 && c.stack[0] == routine) c.done = true;
-        }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 }
 

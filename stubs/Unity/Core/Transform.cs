@@ -1,10 +1,9 @@
 // Stand-in for the engine's Transform and RectTransform: hierarchy, siblings and local/world conversion (UI screen space = canvas space).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Vector3 m_pos;
         internal Quaternion m_rot = Quaternion.identity;
@@ -13,7 +12,6 @@ namespace UnityEngine
         internal readonly List<Transform> m_children = new List<Transform>();
 
         public Vector3 localPosition { get => m_pos; set => m_pos = value; }
-        public Quaternion localRotation { get => m_rot; set => m_rot = value; }
         public Vector3 localScale { get => m_scale; set => m_scale = value; }
 
         public Vector3 position
@@ -54,7 +52,6 @@ namespace UnityEngine
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             for (var t = p; t != null; t = t.m_parent) if (t == (object)this) return;
@@ -93,8 +90,6 @@ namespace UnityEngine
             l.Insert(Mathf.Clamp(index, 0, l.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public IEnumerator GetEnumerator() => new List<Transform>(m_children).GetEnumerator();
 
         internal virtual void CopyLocalFrom(Transform src) { m_pos = src.m_pos; m_rot = src.m_rot; m_scale = src.m_scale; }
     }

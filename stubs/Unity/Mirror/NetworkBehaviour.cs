@@ -37,7 +37,6 @@ namespace Mirror
         public virtual void OnStartServer() { }
         public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
-        public virtual void OnStopClient() { }
         public virtual void OnStartLocalPlayer() { }
 
         // What the library's weaver generates as a [SyncVar] field's Network<field> setter: sets the

@@ -94,8 +94,6 @@ namespace Mirror
                 return;
             connectAttempt++;
             bool wasConnected = NetworkClient.isConnected;
-            if (wasConnected)
-                NetworkServer.Call(NetworkServer.AllBehaviours(), b => b.OnStopClient());
             NetworkClient.Shutdown();
             if (NetworkServer.localConnection != null)
                 NetworkServer.Disconnect(NetworkServer.localConnection);
@@ -114,7 +112,6 @@ namespace Mirror
             NetworkServer.DestroyPlayerForConnection(conn);
         }
 
-        // The connected client gets ready and asks for its player.
         public virtual void OnClientConnect()
         {
             if (NetworkServer.localConnection != null)

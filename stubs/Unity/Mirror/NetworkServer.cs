@@ -19,8 +19,6 @@ namespace Mirror
         {
             this.connectionId = connectionId;
         }
-
-        public override string ToString() => $"connection({connectionId})";
     }
 
     public static class NetworkClient
@@ -75,12 +73,6 @@ namespace Mirror
             return conn;
         }
 
-        /// <summary>A simulated remote client drops: the manager's OnServerDisconnect runs and its player is destroyed.</summary>
-        public static void SimulateDisconnect(NetworkConnectionToClient conn)
-        {
-            Disconnect(conn);
-        }
-
         internal static void AddPlayer(NetworkConnectionToClient conn)
         {
             conn.isReady = true;
@@ -111,8 +103,6 @@ namespace Mirror
                 return;
             NetworkBehaviour[] behaviours = conn.identity.GetComponents<NetworkBehaviour>();
             Call(behaviours, b => b.OnStopServer());
-            if (NetworkClient.isConnected)
-                Call(behaviours, b => b.OnStopClient());
             Object.Destroy(conn.identity.gameObject);
             conn.identity = null;
         }
@@ -161,16 +151,6 @@ namespace Mirror
                 if (identity == null || identity.connectionToClient == null)
                     list.Add(b);
             }
-            return list;
-        }
-
-        // Scene objects and the live players.
-        internal static List<NetworkBehaviour> AllBehaviours()
-        {
-            List<NetworkBehaviour> list = SceneBehaviours();
-            foreach (NetworkConnectionToClient conn in connections.Values)
-                if (conn.identity != null)
-                    list.AddRange(conn.identity.GetComponents<NetworkBehaviour>());
             return list;
         }
 
@@ -231,7 +211,7 @@ namespace Mirror
                 output.WriteLine($"leave: no connection {arg ?? ""}".TrimEnd());
                 return true;
             }
-            SimulateDisconnect(found);
+            Disconnect(found);
             output.WriteLine($"left: connection {found.connectionId}");
             return true;
         }

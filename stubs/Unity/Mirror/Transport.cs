@@ -13,7 +13,6 @@ namespace Mirror
     {
         public static Transport active;
 
-        // The port a server listens on and a client connects to.
         public int port = 7777;
 
         public Action<TransportError, string> OnClientError;

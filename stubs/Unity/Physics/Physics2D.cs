@@ -31,7 +31,7 @@ namespace UnityEngine
             triggers.Clear();
         }
 
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask)
         {
             var hits = LinecastAll(start, end, layerMask);
             return hits.Length > 0 ? hits[0] : default;
@@ -40,7 +40,7 @@ namespace UnityEngine
         public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers)
             => Cast(start, 0f, end - start, (end - start).magnitude, layerMask);
 
-        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance = Mathf.Infinity, int layerMask = DefaultRaycastLayers)
+        public static RaycastHit2D[] CircleCastAll(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask = DefaultRaycastLayers)
             => Cast(origin, radius, direction, distance, layerMask);
 
         static List<Collider2D> Colliders()

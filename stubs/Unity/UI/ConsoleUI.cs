@@ -15,7 +15,6 @@ namespace UnityEngine.EventSystems
         const float DragThreshold = 10f;
         const int DragSteps = 10;
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        static Vector2 pointerPress, pointerLast;
 
         public static bool Execute(string command, string[] args, TextWriter output)
         {
@@ -60,7 +59,6 @@ namespace UnityEngine.EventSystems
                 return;
             }
             var data = new PointerEventData { position = Center(handler.transform) };
-            data.pressPosition = data.position;
             Send(handler, EventTriggerType.PointerDown, data);
             Send(handler, EventTriggerType.PointerUp, data);
             Send(handler, EventTriggerType.PointerClick, data);
@@ -92,9 +90,7 @@ namespace UnityEngine.EventSystems
             var handler = Handler(go, EventTriggerType.Drag);
             if (handler == null) { output.WriteLine("no event trigger at " + args[1]); return; }
             var pos = args.Length >= 4 ? Point(args, 2) : Center(go.transform);
-            if (kind == EventTriggerType.PointerDown) pointerPress = pointerLast = pos;
-            var data = new PointerEventData { position = pos, pressPosition = pointerPress, delta = pos - pointerLast };
-            pointerLast = pos;
+            var data = new PointerEventData { position = pos };
             Send(handler, kind, data);
             output.WriteLine($"pointer {args[0]} {Player.PathOf(handler)} at {Fmt(pos, "0.#")}");
         }
@@ -105,7 +101,7 @@ namespace UnityEngine.EventSystems
             var hit = RaycastTop(from);
             if (hit == null) { output.WriteLine("nothing at " + Fmt(from, "0.#")); return; }
             var over = hit.gameObject;
-            var data = new PointerEventData { position = from, pressPosition = from };
+            var data = new PointerEventData { position = from };
             for (var t = over.transform; t != null; t = t.parent) Send(t.gameObject, EventTriggerType.PointerEnter, data);
             var press = Handler(over, EventTriggerType.PointerDown);
             if (press != null) Send(press, EventTriggerType.PointerDown, data);
@@ -115,7 +111,6 @@ namespace UnityEngine.EventSystems
             for (int i = 1; drag && i <= DragSteps; i++)
             {
                 var p = Vector2.Lerp(from, to, i / (float)DragSteps);
-                data.delta = p - data.position;
                 data.position = p;
                 if (dragHandler == null) continue;
                 if (!dragging && (p - from).magnitude >= DragThreshold) dragging = true;
@@ -123,7 +118,6 @@ namespace UnityEngine.EventSystems
                 if (press != null && press != dragHandler) { Send(press, EventTriggerType.PointerUp, data); press = null; eligibleForClick = false; }
                 Send(dragHandler, EventTriggerType.Drag, data);
             }
-            data.delta = Vector2.zero;
             if (press != null)
             {
                 Send(press, EventTriggerType.PointerUp, data);

@@ -9,11 +9,10 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        readonly Dictionary<string, int> ints = new Dictionary<string, int>();
         public Material() { }
         public Material(Shader shader) { }
-        public Material(Material source) { if (source != null) foreach (var kv in source.ints) ints[kv.Key] = kv.Value; }
-        public void SetInt(string name, int value) => ints[name] = value;
+        public Material(Material source) { }
+        public void SetInt(string name, int value) { }
     }
 
     public class AudioSource : Behaviour
@@ -21,7 +20,6 @@ namespace UnityEngine
         public AudioClip clip;
         public float volume = 1f;
         public bool loop;
-        public bool mute;
         public bool isPlaying { get; private set; }
 
         public void Play()
@@ -30,13 +28,13 @@ namespace UnityEngine
             Report(clip, volume);
         }
 
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => Report(oneShot, volume * volumeScale);
+        public void PlayOneShot(AudioClip oneShot, float volumeScale) => Report(oneShot, volume * volumeScale);
 
         public void Stop() => isPlaying = false;
 
         void Report(AudioClip c, float v)
         {
-            if (!mute) Debug.Log($"[audio] {name} plays {(c != null ? c.name : "nothing")}{(loop ? " (loop)" : "")} at volume {v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}");
+            Debug.Log($"[audio] {name} plays {(c != null ? c.name : "nothing")}{(loop ? " (loop)" : "")} at volume {v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}");
         }
     }
 
@@ -68,5 +66,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum CompareFunction { NotEqual = 6 }
 }

@@ -9,7 +9,7 @@ namespace DG.Tweening
 {
     public delegate void TweenCallback();
 
-    public enum Ease { Unset, Linear, InSine, OutSine, InOutSine, OutQuad, OutCubic, InBack, OutBack, OutElastic }
+    public enum Ease { Linear, InSine, OutSine, InOutSine, OutQuad, OutCubic, InBack, OutBack, OutElastic }
 
     public enum LoopType { Restart, Yoyo }
 
@@ -29,7 +29,6 @@ namespace DG.Tweening
         public void Kill(bool complete = false)
         {
             if (!active) return;
-            if (complete && loops >= 0) { Goto(FullDuration); Complete(); }
             active = false;
             OnKill();
         }
@@ -159,11 +158,11 @@ namespace DG.Tweening
 
         internal static void Remove(Tween t) => tweens.Remove(t);
 
-        internal static int KillTarget(object target, bool complete)
+        internal static int KillTarget(object target)
         {
             int n = 0;
             foreach (var t in tweens.ToArray())
-                if (t.active && ReferenceEquals(t.target, target)) { t.Kill(complete); n++; }
+                if (t.active && ReferenceEquals(t.target, target)) { t.Kill(); n++; }
             tweens.RemoveAll(t => !t.active);
             return n;
         }
@@ -199,10 +198,9 @@ namespace DG.Tweening
     public static class TweenSettingsExtensions
     {
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
-        public static T SetEase<T>(this T t, Ease ease, float overshoot) where T : Tween { t.ease = ease; t.overshootOrAmplitude = overshoot; return t; }
         public static T SetEase<T>(this T t, Ease ease, float amplitude, float period) where T : Tween
         { t.ease = ease; t.overshootOrAmplitude = amplitude; t.period = period; return t; }
-        public static T SetLoops<T>(this T t, int loops, LoopType loopType = LoopType.Restart) where T : Tween
+        public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween
         { t.loops = loops < 0 ? -1 : Math.Max(loops, 1); t.loopType = loopType; return t; }
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.unscaled = isIndependentUpdate; return t; }
         public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween { t.onComplete = action; return t; }
@@ -228,7 +226,7 @@ namespace DG.Tweening
         public static Tweener DOFade(this CanvasGroup target, float endValue, float duration)
             => To(target, () => target.alpha, v => target.alpha = v, endValue, duration);
 
-        public static int DOKill(this Component target, bool complete = false) => TweenManager.KillTarget(target, complete);
+        public static int DOKill(this Component target, bool complete = false) => TweenManager.KillTarget(target);
     }
 
     public static class DOTweenModuleUI
