@@ -156,9 +156,9 @@ public static class BackendHost
             var b = await Body(r);
             lock (s)
             {
-                if (r.Headers["X-Dedicated-Server-Secret"] != s.Secret)
+                if (WrongSecret(r, s))
                     return Fail(401, "Invalid dedicated server secret");
-                var m = s.Matches.FirstOrDefault(x => x.Id == id);
+                var m = s.MatchById(id);
                 if (m == null)
                     return Fail(404, "Match not found");
                 if (b.ContainsKey("red_joined_at")) m.RedJoinedAt = Str(b, "red_joined_at");
@@ -183,9 +183,9 @@ public static class BackendHost
             var b = await Body(r);
             lock (s)
             {
-                if (r.Headers["X-Dedicated-Server-Secret"] != s.Secret)
+                if (WrongSecret(r, s))
                     return Fail(401, "Invalid dedicated server secret");
-                var m = s.Matches.FirstOrDefault(x => x.Id == id);
+                var m = s.MatchById(id);
                 if (m == null)
                     return Fail(404, "Match not found");
                 if (m.Settled)
@@ -220,7 +220,7 @@ public static class BackendHost
             var b = await Body(r);
             lock (s)
             {
-                if (r.Headers["X-Dedicated-Server-Secret"] != s.Secret)
+                if (WrongSecret(r, s))
                     return Fail(401, "Invalid dedicated server secret");
                 int redId = Int(b, "user_red_id"), blueId = Int(b, "user_blue_id"), fee = Int(b, "entry_fee");
                 if (s.ById(redId) == null || s.ById(blueId) == null || redId == blueId)
@@ -333,6 +333,8 @@ public static class BackendHost
 
     static string NewToken() => Guid.NewGuid().ToString("N");
     static string Iso(DateTime t) => t.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
+
+    static bool WrongSecret(HttpRequest r, BackendState s) => r.Headers["X-Dedicated-Server-Secret"] != s.Secret;
 
     static string Bearer(HttpRequest r)
     {

@@ -34,6 +34,7 @@ public class BackendState
     public int PingReports;
 
     public User ById(int id) => Users.FirstOrDefault(u => u.Id == id);
+    public Match MatchById(int id) => Matches.FirstOrDefault(m => m.Id == id);
     public User ByToken(string token) => string.IsNullOrEmpty(token) ? null : Users.FirstOrDefault(u => u.Token == token);
 
     public User AddUser(string username, string email, string password)
