@@ -22,6 +22,13 @@ public class CupidLobby : MonoBehaviour
     private Coroutine _matchmakeRoutine;
 
     [Serializable]
+    private class CupidQueueRequest
+    {
+        public string username;
+        public int entry_fee;
+    }
+
+    [Serializable]
     private class CupidErrorResponse
     {
         public bool ok;
@@ -90,7 +97,7 @@ public class CupidLobby : MonoBehaviour
 
         int entryFee = Cupid.Settings != null ? Cupid.Settings.entry_fee : 0;
         _queuedUsername = user.username;
-        string body = "{\"username\":\"" + user.username.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"entry_fee\":" + entryFee + "}";
+        string body = JsonUtility.ToJson(new CupidQueueRequest { username = user.username, entry_fee = entryFee });
 
         bool ok = false;
         string text = null;
