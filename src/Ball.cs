@@ -222,34 +222,47 @@ public class Ball : NetworkBehaviour
         // Relative speed 2.5 gives volume 0.5. Speeds of 5 or more give full volume.
         float vol = Mathf.Clamp01(collisionVelo / maxVolume);
 
-        // Plays locally, then asks clients to play it. Only the server records it for replay.
+        // Plays locally. Only the server records it for replay and asks the clients to play it.
         if (collision.collider.CompareTag("wall"))
         {
             AudioManager.instance.PlayWallHit(vol);
             if (isServer)
+            {
                 ReplayRecorder.RecordHit("ball_wall", vol, this);
-            RpcWallHitAudio(vol);
+                RpcWallHitAudio(vol);
+            }
             return;
         }
         if (collision.collider.CompareTag("Puck"))
         {
             AudioManager.instance.PlayBallHit(vol);
             if (isServer)
+            {
                 ReplayRecorder.RecordHit("ball_puck", vol, this);
-            RpcBallHitAudio(vol);
+                RpcBallHitAudio(vol);
+            }
             return;
         }
     }
 
+    // The server, a host's own client included, has played these already.
     [ClientRpc]
     void RpcWallHitAudio(float vol)
     {
+        if (isServer)
+        {
+            return;
+        }
         AudioManager.instance.PlayWallHit(vol);
     }
 
     [ClientRpc]
     void RpcBallHitAudio(float vol)
     {
+        if (isServer)
+        {
+            return;
+        }
         AudioManager.instance.PlayBallHit(vol);
     }
 

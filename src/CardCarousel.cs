@@ -126,7 +126,7 @@ public class CardCarousel : MonoBehaviour
 
 	private void OnPointerDown(BaseEventData eventData)
 	{
-		if (!TryGetPointer(eventData, out PointerEventData pointer) || isAnimating || items == null || items.Length < 2)
+		if (!TryGetPointer(eventData, out PointerEventData pointer) || items == null || items.Length < 2)
 			return;
 
 		// Grabbing during a snap stops it and continues the drag from wherever the cards currently
@@ -261,7 +261,8 @@ public class CardCarousel : MonoBehaviour
 		if (newIndex < 0)
 			return;
 
-		AnimateTo(newIndex);
+		// Slides toward the wrapped neighbour, not across the other cards; the index wraps at the end.
+		AnimateTo(selectedIndex + direction);
 	}
 
 	private void AnimateTo(int newIndex)
@@ -280,10 +281,10 @@ public class CardCarousel : MonoBehaviour
 
 	private void CompleteSlide(int newIndex)
 	{
-		// The index only changes once the slide finishes, so pointer down and up are ignored while
-		// isAnimating is set.
-		selectedIndex = newIndex;
-		focusPosition = newIndex;
+		// The index only changes once the slide finishes; a looped slide past either end lands on
+		// the wrapped index. Grabbing the cards first stops the slide and keeps the old index.
+		selectedIndex = NormalizeIndex(newIndex);
+		focusPosition = selectedIndex;
 		isAnimating = false;
 		ApplyLayout();
 	}
@@ -308,7 +309,12 @@ public class CardCarousel : MonoBehaviour
 
 	private float GetItemOffset(int itemIndex)
 	{
-		return (itemIndex - focusPosition) * slotStep;
+		float offset = itemIndex - focusPosition;
+		// A looped card sits on whichever side of the focus is nearer, so the last card is the
+		// first one's left neighbour.
+		if (looped)
+			offset -= items.Length * Mathf.Round(offset / items.Length);
+		return offset * slotStep;
 	}
 
 	private bool IsItemVisible(float offset)
@@ -340,7 +346,7 @@ public class CardCarousel : MonoBehaviour
 		// The copy is shown only when focus is on a whole index; during a slide it stays hidden.
 		if (hasDuplicate && Mathf.Approximately(focusPosition, Mathf.Round(focusPosition)))
 		{
-			int focusIndex = Mathf.RoundToInt(focusPosition);
+			int focusIndex = NormalizeIndex(Mathf.RoundToInt(focusPosition));
 			int otherIndex = 1 - focusIndex;
 			// The copy sits mirrored on the opposite side from the real other card, which gives a
 			// left and a right neighbour.
@@ -502,6 +508,8 @@ public class CardCarousel : MonoBehaviour
 		// Animation is used only for a one-card step; any other jump is applied immediately.
 		if (!CanMoveBy(direction) || Mathf.Abs(normalized - selectedIndex) != 1)
 		{
+			snapTween?.Kill();
+			isAnimating = false;
 			selectedIndex = normalized;
 			focusPosition = normalized;
 			ApplyLayout();

@@ -106,13 +106,13 @@ public class CupidLobby : MonoBehaviour
         if (ok)
             MessageBoxDialog.ShowBasic("Searching for opponent...");
 
-        MatchmadeResponse response = ok ? JsonUtility.FromJson<MatchmadeResponse>(text) : null;
+        MatchmadeResponse response = ok ? LoginManager.ParseJsonOrNull<MatchmadeResponse>(text) : null;
         // Polls until both teams carry the same room; any failed reply ends matchmaking.
         while (ok && response != null && response.ok && !MatchmadeResponse.IsMatchReady(response))
         {
             yield return new WaitForSecondsRealtime(PollIntervalSeconds);
             yield return SendCoroutine("GET", "/cupid/poll", null, (o, t) => { ok = o; text = t; });
-            response = ok ? JsonUtility.FromJson<MatchmadeResponse>(text) : null;
+            response = ok ? LoginManager.ParseJsonOrNull<MatchmadeResponse>(text) : null;
         }
 
         if (response == null || !response.ok)

@@ -111,9 +111,9 @@ internal static class DedicatedMatschInternalApi
             try
             {
                 var parsed = UnityEngine.JsonUtility.FromJson<DedicatedWinnerPatchResponse>(raw);
-                // JsonUtility leaves economy null when the block is absent, so a success without
-                // it keeps the previous MatchRcPrizeCoins value.
-                if (parsed != null && parsed.ok && parsed.economy != null)
+                // JsonUtility fills economy with zeros even when the block is absent, so only a
+                // body that has the block sets MatchRcPrizeCoins; one without it keeps the value.
+                if (parsed != null && parsed.ok && parsed.economy != null && raw.Contains("\"economy\""))
                 {
                     GameManager.MatchRcPrizeCoins = parsed.economy.rc_prize;
                     Logger.Log(

@@ -1214,6 +1214,9 @@ public class GameManager : NetworkBehaviour
     [Command(requiresAuthority = false)]
     void CmdSetTurnTimerPaused(bool paused)
     {
+        // Only the tutorial's prompts pause the timer; a match's clients may not stop it.
+        if (!GameTutorialManager.tutorialModeEnabled)
+            return;
         turnTimerPaused = paused;
     }
 
@@ -1553,6 +1556,9 @@ public class GameManager : NetworkBehaviour
     [ClientRpc]
     private void RpcGameOver(Team team, bool redConnected, bool blueConnected, bool forfeit)
     {
+        // EndMatch has done both on the server already, a host's own client included.
+        if (isServer)
+            return;
         ApplyParticipationCcFlags(redConnected, blueConnected, team, forfeit);
         gameOver(team);
     }
@@ -1754,7 +1760,7 @@ public class GameManager : NetworkBehaviour
             }
 
             string t = req.downloadHandler != null ? req.downloadHandler.text : "";
-            PlayerL10Response parsed = JsonUtility.FromJson<PlayerL10Response>(t);
+            PlayerL10Response parsed = LoginManager.ParseJsonOrNull<PlayerL10Response>(t);
             if (parsed != null && parsed.ok)
             {
                 player.l10_wins = parsed.l10_wins;

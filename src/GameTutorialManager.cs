@@ -297,7 +297,7 @@ public class GameTutorialManager : MonoBehaviour
                 yield break;
             }
 
-            PlayerL10Response resp = JsonUtility.FromJson<PlayerL10Response>(req.downloadHandler.text);
+            PlayerL10Response resp = LoginManager.ParseJsonOrNull<PlayerL10Response>(req.downloadHandler.text);
             if (resp != null && resp.ok)
             {
                 player.l10_wins = resp.l10_wins;

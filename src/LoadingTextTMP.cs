@@ -27,9 +27,9 @@ public class LoadingTextTMP : MonoBehaviour
     {
         timer += Time.deltaTime;
 
-        // The timer wraps after dotCount intervals: with interval 1 and 3 dots, text goes 0, 1, 2,
-        // 3 dots and resets just after 3 s.
-        if (timer > interval * dotCount)
+        // The timer wraps after dotCount + 1 intervals: with interval 1 and 3 dots, text goes 0, 1,
+        // 2, 3 dots and resets at 4 s.
+        if (timer >= interval * (dotCount + 1))
             timer = 0f;
 
         int dots = (int)(timer / interval);

@@ -101,6 +101,8 @@ public class LoginManager : MonoBehaviour
         // before it is destroyed, so only one loop and one handler remain.
         if (instance != null && instance != this)
         {
+            // A message still waiting for the dialog is shown by this instance instead.
+            _pendingAuthMessage = instance._pendingAuthMessage;
             // Avoid duplicate handlers if the old instance survives a scene unload.
             instance.StopKeepalive();
             SceneManager.sceneLoaded -= instance.OnSceneLoaded;
@@ -454,6 +456,23 @@ public class LoginManager : MonoBehaviour
         return s.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 
+    /// <summary>
+    /// Null when the body is not JSON, such as a gateway's error page, so the caller's failure
+    /// path runs instead of the coroutine stopping on the exception.
+    /// </summary>
+    internal static T ParseJsonOrNull<T>(string json) where T : class
+    {
+        try
+        {
+            return JsonUtility.FromJson<T>(json);
+        }
+        catch (Exception e)
+        {
+            Logger.Log("JSON error: " + e.Message + " body=" + json);
+            return null;
+        }
+    }
+
     private IEnumerator AuthPostCoroutine(string url, string jsonBody, string successMessage)
     {
         SetBusy(true);
@@ -490,11 +509,11 @@ public class LoginManager : MonoBehaviour
                 yield break;
             }
 
-            AuthApiResponse response = JsonUtility.FromJson<AuthApiResponse>(responseText);
+            AuthApiResponse response = ParseJsonOrNull<AuthApiResponse>(responseText);
 
-            // Both ok and a non-empty token are required. Any other reply shows the same generic
-            // failure, whatever the server's error text says.
-            if (response.ok && !string.IsNullOrEmpty(response.token))
+            // Both ok and a non-empty token are required. Any other reply, a body that is not JSON
+            // too, shows the same generic failure, whatever the server's error text says.
+            if (response != null && response.ok && !string.IsNullOrEmpty(response.token))
             {
                 AuthToken = response.token;
                 PlayerPrefs.SetString(PlayerPrefsAuthKey, response.token);
@@ -821,7 +840,7 @@ public class LoginManager : MonoBehaviour
                 yield break;
             }
 
-            PurchaseRcApiResponse response = JsonUtility.FromJson<PurchaseRcApiResponse>(responseText);
+            PurchaseRcApiResponse response = ParseJsonOrNull<PurchaseRcApiResponse>(responseText);
             if (response != null && response.ok)
             {
                 bool refreshOk = false;
@@ -902,7 +921,7 @@ public class LoginManager : MonoBehaviour
                 yield break;
             }
 
-            PingReportApiResponse response = JsonUtility.FromJson<PingReportApiResponse>(responseText);
+            PingReportApiResponse response = ParseJsonOrNull<PingReportApiResponse>(responseText);
             // A reply with ok true but no report object counts as a failure.
             if (response != null && response.ok && response.report != null)
                 onComplete?.Invoke(true, null, response.report);
@@ -956,7 +975,7 @@ public class LoginManager : MonoBehaviour
                 yield break;
             }
 
-            AuthUserApiResponse response = JsonUtility.FromJson<AuthUserApiResponse>(responseText);
+            AuthUserApiResponse response = ParseJsonOrNull<AuthUserApiResponse>(responseText);
             if (response != null && response.ok && response.user != null)
             {
                 if (applyToStatic)
@@ -1086,7 +1105,7 @@ public class LoginManager : MonoBehaviour
 
                 if (!string.IsNullOrEmpty(responseText))
                 {
-                    AuthApiResponse response = JsonUtility.FromJson<AuthApiResponse>(responseText);
+                    AuthApiResponse response = ParseJsonOrNull<AuthApiResponse>(responseText);
                     if (response != null && !string.IsNullOrEmpty(response.error))
                         message = response.error;
                 }

@@ -86,6 +86,8 @@ public class MainMenuManager : MonoBehaviour {
     void Awake() {
         if (LoginManager.instance == null) {
             SceneManager.LoadScene(0);
+            // Start needs LoginManager, so it must not run before the load.
+            enabled = false;
         }
 
         instance = this;

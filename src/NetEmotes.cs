@@ -27,10 +27,12 @@ public class NetEmotes : NetworkBehaviour
     }
     
     public void SendTextEmote(string txtName) {
-        // A client cannot call a ClientRpc, so it asks the server through the Command.
+        // A client cannot call a ClientRpc, so it asks the server through the Command. A host's own
+        // client gets the ClientRpc too, so only a server without one shows it directly.
         if(isServer) {
             RpcSendTextEmote(txtName);
-            ShowTextEmote(txtName);
+            if (!isClient)
+                ShowTextEmote(txtName);
         }
         else {
             CmdSendTextEmote(txtName);

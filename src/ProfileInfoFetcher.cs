@@ -52,9 +52,9 @@ public class ProfileInfoFetcher : MonoBehaviour
 				yield break;
 			}
 
-			// A body that parses but lacks the ok field leaves ok false, so it is reported as a
-			// failure.
-			PlayerProfileApiResponse data = JsonUtility.FromJson<PlayerProfileApiResponse>(responseText);
+			// A body that parses but lacks the ok field leaves ok false, and a body that is not JSON
+			// gives null, so both are reported as a failure.
+			PlayerProfileApiResponse data = LoginManager.ParseJsonOrNull<PlayerProfileApiResponse>(responseText);
 			
 			if (data != null && data.ok)
 			{

@@ -194,6 +194,8 @@ public class Puck : NetworkBehaviour
 	[ClientRpc]
 	private void RpcPuckHitAudio(float vol)
 	{
+		// The server, a host's own client included, has played it already.
+		if (isServer) return;
 		AudioManager.instance.PlayPuckHit(vol);
 	}
 

@@ -194,6 +194,8 @@ public class ReplayRecorder : MonoBehaviour
 		// GameManager.pucks is appended on Puck Start() — order can vary between replays sharing
 		// the same seed. Sort by team, then by position, so slots stay stable.
 		List<Puck> sortedPucks = new List<Puck>(gm.pucks);
+		// A destroyed or missing puck has no team or position to compare, so it is left out first.
+		sortedPucks.RemoveAll(puck => puck == null);
 		sortedPucks.Sort((a, b) =>
 		{
 			int teamCmp = a.team.CompareTo(b.team);

@@ -8,11 +8,13 @@ public class SetActiveOnEditor : MonoBehaviour
 
     private void Start()
     {
-        // At Start, every listed object is set to the opposite of activeOnEditor.
+        // At Start, every listed object is set to activeOnEditor in the editor and to its opposite
+        // in a build.
+        bool active = Application.isEditor ? activeOnEditor : !activeOnEditor;
         foreach (var c in components)
-            c.gameObject.SetActive(!activeOnEditor);
+            c.gameObject.SetActive(active);
 
         foreach (var g in gameObjects)
-            g.SetActive(!activeOnEditor);
+            g.SetActive(active);
     }
 }

@@ -41,5 +41,17 @@ public class CardCarouselTests
         // A short drag is still a tap; in the centre it selects the current card.
         Assert.Equal(1, Step("drag 540 960 570 960"));
         Assert.Equal(new[] { 1 }, selected);
+
+        // Grabbing the cards while they settle stops that, and the new swipe counts.
+        Kit.Run("drag 540 960 580 960", "wait 0.05");
+        Assert.Equal(0, Step("drag 700 960 400 960"));
+        // A drag past the first card by more than half a slot lands on the last one, with the
+        // other card on both sides.
+        Assert.Equal(1, Step("drag 200 960 800 960"));
+        Assert.Equal(1.05f, Card("TutorialCard").localScale.x, 3);
+        Assert.True(Card("OnlineCard_carouselClone_Dup").gameObject.activeSelf);
+        Assert.Equal(-Card("OnlineCard").anchoredPosition.x, Card("OnlineCard_carouselClone_Dup").anchoredPosition.x, 1);
+        Kit.Run("tap 540 960");
+        Assert.Equal(new[] { 1, 1 }, selected);
     }
 }

@@ -104,6 +104,16 @@ public class LoginTests : IDisposable
         Assert.True(Kit.WaitFor("BasicMessageBox/Text: \"Login failed. Please try again.\""), Kit.Show());
         Assert.Equal("", LoginManager.AuthToken);
 
+        // A gateway's error page in place of the reply fails the same way and frees the buttons.
+        Kit.Run("click MessageBoxDialog/BasicMessageBox");
+        Player.Advance(0.5f);
+        using (Kit.GatewayPage(502))
+        {
+            Kit.Run("type " + p + "PasswordInput password123", "click " + p + "LoginButton");
+            Assert.True(Kit.WaitFor("BasicMessageBox/Text: \"Login failed. Please try again.\""), Kit.Show());
+            Assert.True(Kit.WaitFor("LoginButton: interactable"), Kit.Show());
+        }
+
         // Names are matched without case on the server; the typed form is what is sent.
         Kit.Run("type " + p + "UsernameInput " + name.ToUpperInvariant(), "type " + p + "PasswordInput password123", "click " + p + "LoginButton");
         Assert.True(Kit.WaitFor("StatsPanel/Username: \"" + name + "\""), Kit.Show());
@@ -180,6 +190,22 @@ public class LoginTests : IDisposable
         int after = Count("POST /auth/keepalive");
         Player.Advance(11f);
         Assert.Equal(after, Count("POST /auth/keepalive"));
+    }
+
+    [Fact]
+    public void Keepalive401FromAGatewayPageStillReturnsToLoginAndSignInWorksAgain()
+    {
+        Kit.Boot();
+        string name = Kit.SignUp();
+        using (Kit.GatewayPage(401))
+        {
+            Player.Advance(10.5f);
+            Assert.True(Kit.WaitFor("LoginButton: interactable"), Kit.Show());
+        }
+        Assert.Contains(Expired, Kit.Show());
+        const string p = "Canvas/LoginPanel/";
+        Kit.Run("type " + p + "UsernameInput " + name, "type " + p + "PasswordInput password123", "click " + p + "LoginButton");
+        Assert.True(Kit.WaitFor("StatsPanel/Username: \"" + name + "\""), Kit.Show());
     }
 
     [Fact]

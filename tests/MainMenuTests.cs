@@ -139,6 +139,16 @@ public class MainMenuTests
         Has("SettingsScreen/Days: \"3\"");
         Has("SettingsScreen/Matches: \"4\"");
         Has("SettingsScreen/WinRatio: \"75%\"");
+
+        // A gateway's error page with a 200 still ends the fetch, as a failure.
+        var fetcher = UnityEngine.Object.FindObjectOfType<ProfileInfoFetcher>();
+        bool? ok = null;
+        using (Kit.GatewayPage(200))
+        {
+            fetcher.GetPlayerProfile(me.Id, (success, error, profile) => ok = success);
+            Assert.True(Player.RunUntil(() => ok.HasValue, 5f));
+        }
+        Assert.False(ok.Value);
     }
 
     [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using UnityEngine;
@@ -21,15 +23,59 @@ static class Kit
 
     static Kit()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = FreePort();
         Backend = BackendHost.Start(port, secret: Secret);
         State = Backend.Services.GetRequiredService<BackendState>();
         Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:" + port);
         Environment.SetEnvironmentVariable("DEDICATED_SERVER_SECRET", Secret);
         GameScenes.Register();
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Until disposed, every request reaches a gateway that answers with its HTML error page and
+    /// the given status instead of the servers' JSON.
+    /// </summary>
+    public static IDisposable GatewayPage(int status)
+    {
+        string url = "http://127.0.0.1:" + FreePort();
+        var gateway = new HttpListener();
+        gateway.Prefixes.Add(url + "/");
+        gateway.Start();
+        Task.Run(async () =>
+        {
+            byte[] page = Encoding.UTF8.GetBytes("<html><body><h1>" + status + " Bad Gateway</h1></body></html>");
+            while (gateway.IsListening)
+            {
+                var context = await gateway.GetContextAsync();
+                context.Response.StatusCode = status;
+                context.Response.ContentType = "text/html";
+                context.Response.OutputStream.Write(page);
+                context.Response.Close();
+            }
+        });
+        string servers = Environment.GetEnvironmentVariable("GAME_SERVER_URL");
+        Environment.SetEnvironmentVariable("GAME_SERVER_URL", url);
+        return new Undo(() =>
+        {
+            Environment.SetEnvironmentVariable("GAME_SERVER_URL", servers);
+            gateway.Close();
+        });
+    }
+
+    sealed class Undo : IDisposable
+    {
+        readonly Action _undo;
+        public Undo(Action undo) => _undo = undo;
+        public void Dispose() => _undo();
     }
 
     public static string NewDataDir() => Path.Combine(Path.GetTempPath(), "game-tests", Guid.NewGuid().ToString("N"));

@@ -13,6 +13,7 @@ namespace UnityEngine
 
         public static string version { get { var v = Environment.GetEnvironmentVariable("GAME_VERSION"); return string.IsNullOrEmpty(v) ? "1.0" : v; } }
         public static bool isPlaying => true;
+        public static bool isEditor => false; // the player runs as a build
         public static bool isBatchMode { get; internal set; }
         public static int targetFrameRate { get; set; } = -1;
 
