@@ -1,4 +1,3 @@
-using System;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -41,16 +40,8 @@ public static class Cupid
                 yield break;
             }
 
-            try
-            {
-                CupidSettings parsed = JsonUtility.FromJson<CupidSettings>(responseText);
-                Settings = parsed != null && parsed.ok ? parsed : null;
-            }
-            catch (Exception e)
-            {
-                Logger.Log("Cupid settings JSON error: " + e.Message + " body=" + responseText);
-                Settings = null;
-            }
+            CupidSettings parsed = LoginManager.ParseJsonOrNull<CupidSettings>(responseText);
+            Settings = parsed != null && parsed.ok ? parsed : null;
         }
     }
 
