@@ -491,7 +491,8 @@ public class CardCarousel : MonoBehaviour
 			return;
 
 		int normalized = NormalizeIndex(index);
-		if (normalized == selectedIndex)
+		// During a slide the index is still the old one, so the slide is stopped even then.
+		if (normalized == selectedIndex && !isAnimating)
 			return;
 
 		if (!animate || !isActiveAndEnabled)
