@@ -163,7 +163,7 @@ public class GameManager : NetworkBehaviour
         };
         string json = JsonUtility.ToJson(body);
 
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildRematchRequest(baseUrl, sec, json))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildRematchRequest(baseUrl, sec, json))
         {
             UnityWebRequestAsyncOperation op = req.SendWebRequest();
             while (!op.isDone)
@@ -248,12 +248,12 @@ public class GameManager : NetworkBehaviour
             return;
 
         _dedicatedRoomClosedReported = true;
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, "{\"status\":-1}"))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, "{\"status\":-1}"))
         {
             UnityWebRequestAsyncOperation op = req.SendWebRequest();
             while (!op.isDone)
                 System.Threading.Thread.Sleep(16);
-            DedicatedMatschInternalApi.LogIfFailed(req);
+            DedicatedMatchInternalApi.LogIfFailed(req);
         }
     }
 
@@ -513,7 +513,7 @@ public class GameManager : NetworkBehaviour
             yield break;
         }
 
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildRequest(baseUrl, matchId, secret, json))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildRequest(baseUrl, matchId, secret, json))
         {
             Logger.Log("Dedicated join PATCH BEFORE: url=" + req.url + " method=" + req.method + " collectAttempt=" + collectAttempt + " body=" + json + " base=" + baseUrl);
             yield return req.SendWebRequest();
@@ -523,7 +523,7 @@ public class GameManager : NetworkBehaviour
 
             if (httpStatus >= 200 && httpStatus < 300)
             {
-                DedicatedMatschInternalApi.LogIfFailed(req);
+                DedicatedMatchInternalApi.LogIfFailed(req);
                 try
                 {
                     DedicatedJoinPatchResponse parsed = JsonUtility.FromJson<DedicatedJoinPatchResponse>(bodyText2);
@@ -546,7 +546,7 @@ public class GameManager : NetworkBehaviour
             }
             else
             {
-                DedicatedMatschInternalApi.LogIfFailed(req);
+                DedicatedMatchInternalApi.LogIfFailed(req);
                 if (collectAttempt)
                 {
                     _collectFailed = true;
@@ -627,10 +627,10 @@ public class GameManager : NetworkBehaviour
         if (string.IsNullOrEmpty(secret))
             yield break;
 
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildRequest(baseUrl, matchId, secret, json))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildRequest(baseUrl, matchId, secret, json))
         {
             yield return req.SendWebRequest();
-            DedicatedMatschInternalApi.LogIfFailed(req);
+            DedicatedMatchInternalApi.LogIfFailed(req);
         }
     }
 
@@ -651,11 +651,11 @@ public class GameManager : NetworkBehaviour
         if (string.IsNullOrEmpty(secret))
             yield break;
 
-        string json = DedicatedMatschInternalApi.BuildWinnerPatchJson(winnerLower, redConnected, blueConnected, redScore, blueScore, forfeit);
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildWinnerRequest(baseUrl, matchId, secret, json))
+        string json = DedicatedMatchInternalApi.BuildWinnerPatchJson(winnerLower, redConnected, blueConnected, redScore, blueScore, forfeit);
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildWinnerRequest(baseUrl, matchId, secret, json))
         {
             yield return req.SendWebRequest();
-            DedicatedMatschInternalApi.LogWinnerPatchResult(req);
+            DedicatedMatchInternalApi.LogWinnerPatchResult(req);
         }
     }
 
@@ -792,27 +792,27 @@ public class GameManager : NetworkBehaviour
 
         Logger.Log($"Dedicated match: blocking winner settle before shutdown → {winner} red_connected={redConnected} blue_connected={blueConnected} red_score={redScore} blue_score={blueScore} forfeit=true");
 
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, "{\"status\":3}"))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, "{\"status\":3}"))
         {
             UnityWebRequestAsyncOperation op = req.SendWebRequest();
             while (!op.isDone)
                 System.Threading.Thread.Sleep(16);
-            DedicatedMatschInternalApi.LogIfFailed(req);
+            DedicatedMatchInternalApi.LogIfFailed(req);
         }
 
-        string json = DedicatedMatschInternalApi.BuildWinnerPatchJson(
+        string json = DedicatedMatchInternalApi.BuildWinnerPatchJson(
             winner == Team.Red ? "red" : "blue",
             redConnected,
             blueConnected,
             redScore,
             blueScore,
             forfeit: true);
-        using (UnityWebRequest req = DedicatedMatschInternalApi.BuildWinnerRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, json))
+        using (UnityWebRequest req = DedicatedMatchInternalApi.BuildWinnerRequest(DedicatedInternalApiBase, DedicatedMatchId, DedicatedMatchSecret, json))
         {
             UnityWebRequestAsyncOperation op = req.SendWebRequest();
             while (!op.isDone)
                 System.Threading.Thread.Sleep(16);
-            DedicatedMatschInternalApi.LogWinnerPatchResult(req);
+            DedicatedMatchInternalApi.LogWinnerPatchResult(req);
         }
     }
 

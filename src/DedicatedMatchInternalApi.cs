@@ -4,7 +4,7 @@ using UnityEngine.Networking;
 /// <summary>
 /// Calls from the headless server to POST/PATCH /internal/... with X-Dedicated-Server-Secret.
 /// </summary>
-internal static class DedicatedMatschInternalApi
+internal static class DedicatedMatchInternalApi
 {
     public static UnityWebRequest BuildRequest(string baseUrl, int matchId, string secret, string jsonBody)
     {
