@@ -218,9 +218,9 @@ public class Ball : NetworkBehaviour
         }
 
         // Calculate volume based on collision velocity, up to a maximum velocity
-        float maxVolume = 5;
+        float maxVolumeVelocity = 5;
         // Relative speed 2.5 gives volume 0.5. Speeds of 5 or more give full volume.
-        float vol = Mathf.Clamp01(collisionVelo / maxVolume);
+        float vol = Mathf.Clamp01(collisionVelo / maxVolumeVelocity);
 
         // Plays locally. Only the server records it for replay and asks the clients to play it.
         if (collision.collider.CompareTag("wall"))

@@ -518,15 +518,15 @@ public class GameManager : NetworkBehaviour
             Logger.Log("Dedicated join PATCH BEFORE: url=" + req.url + " method=" + req.method + " collectAttempt=" + collectAttempt + " body=" + json + " base=" + baseUrl);
             yield return req.SendWebRequest();
             long httpStatus = req.responseCode;
-            string bodyText2 = req.downloadHandler != null ? req.downloadHandler.text : "";
-            Logger.Log("Dedicated join PATCH AFTER: result=" + req.result + " http=" + httpStatus + " error=" + req.error + " collectAttempt=" + collectAttempt + " body=" + bodyText2);
+            string bodyText = req.downloadHandler != null ? req.downloadHandler.text : "";
+            Logger.Log("Dedicated join PATCH AFTER: result=" + req.result + " http=" + httpStatus + " error=" + req.error + " collectAttempt=" + collectAttempt + " body=" + bodyText);
 
             if (httpStatus >= 200 && httpStatus < 300)
             {
                 DedicatedMatchInternalApi.LogIfFailed(req);
                 try
                 {
-                    DedicatedJoinPatchResponse parsed = JsonUtility.FromJson<DedicatedJoinPatchResponse>(bodyText2);
+                    DedicatedJoinPatchResponse parsed = JsonUtility.FromJson<DedicatedJoinPatchResponse>(bodyText);
                     bool success = parsed != null && (parsed.entries_collected || parsed.already_collected);
                     Logger.Log("Dedicated join PATCH parsed: ok=" + (parsed != null && parsed.ok) + " id=" + (parsed != null ? parsed.id : 0) + " entries_collected=" + (parsed != null && parsed.entries_collected) + " already_collected=" + (parsed != null && parsed.already_collected) + " escrow_user_id=" + (parsed != null ? parsed.escrow_user_id : 0) + " willSetCollected=" + success);
                     if (success)
@@ -541,7 +541,7 @@ public class GameManager : NetworkBehaviour
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log("Dedicated join PATCH: could not parse body: " + ex.Message + " body=" + bodyText2);
+                    Logger.Log("Dedicated join PATCH: could not parse body: " + ex.Message + " body=" + bodyText);
                 }
             }
             else
@@ -819,7 +819,7 @@ public class GameManager : NetworkBehaviour
     void Start()
     {
         GameEvents.OnSelectedPuckChanged?.Invoke(null);
-        Application.targetFrameRate = isServer ? 30 : ParticipationCcAmount;
+        Application.targetFrameRate = isServer ? 30 : 100;
     }
 
 

@@ -160,7 +160,7 @@ public class LevelLoadManager : MonoBehaviour
         txtRcPrize.text = CoinHelper.FormatString(rc_prize) + " RC";
     }
 
-    public void SetupMatchMade(Team myTeam_, string opponentName, string myName, string myL10, string opponentL10, string rcPrize)
+    public void SetupMatchMade(Team myTeam_, string myName, string opponentName, string myL10, string opponentL10, string rcPrize)
     {
         myTeam = myTeam_;
         matchmadeUI.SetActive(true);
@@ -191,8 +191,8 @@ public class LevelLoadManager : MonoBehaviour
             p2_icon.sprite = redIcon;
         }
 
-        p1_name.text = opponentName;
-        p2_name.text = myName;
+        p1_name.text = myName;
+        p2_name.text = opponentName;
 
         p1_l10.text = myL10;
         p2_l10.text = opponentL10;

@@ -20,8 +20,8 @@ public class TeamSpecificEffects : MonoBehaviour
 		{
 			// The absolute y value is taken so that repeated calls set the sign rather than
 			// toggling it.
-			float absX = Mathf.Abs(trans.localScale.y);
-			trans.localScale = new Vector3(trans.localScale.x, team == Team.Blue ? -absX : absX, trans.localScale.z);
+			float absY = Mathf.Abs(trans.localScale.y);
+			trans.localScale = new Vector3(trans.localScale.x, team == Team.Blue ? -absY : absY, trans.localScale.z);
 		}
 		
 		// flip camera upside-down
