@@ -926,7 +926,7 @@ public class AiBotController : NetworkBehaviour
         return Vector2.ClampMagnitude(localDrag, MaxLaunchDirectionMagnitude);
     }
 
-    const float SimDt = 0.0166666675f;
+    const float SimDt = 1f / 60f;
     const float MaxLaunchDirectionMagnitude = 4f;
     const int MaxPathPoints = 96;
 

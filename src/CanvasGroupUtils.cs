@@ -29,7 +29,7 @@ public class CanvasGroupUtils : MonoBehaviour
         if (useOverrideColor)
         {
             foreach (var item in graphics)
-                item.color = new Color(overrideColor.r, overrideColor.g, overrideColor.b, overrideColor.a);
+                item.color = overrideColor;
         }
     }
 }

@@ -1456,13 +1456,11 @@ public class GameManager : NetworkBehaviour
         freezeInput = true;
         CancelInGoalPuckResets();
 
-        Team goalTeam = team;
-
         if (hitCounter == 1)
         {
             Logger.Log($"Kickoff goal");
-            ReplayRecorder.RecordGoal(goalTeam, redScore, blueScore, true);
-            SetKickoffTeam(goalTeam);
+            ReplayRecorder.RecordGoal(team, redScore, blueScore, true);
+            SetKickoffTeam(team);
             StartCoroutine(CoroutineOnGoal(team, kickoff: true));
             NetworkhitCounter = 0;
             return;
@@ -1483,8 +1481,8 @@ public class GameManager : NetworkBehaviour
             Logger.Log($"Red goal scored, red score is now {redScore}");
         }
 
-        ReplayRecorder.RecordGoal(goalTeam, redScore, blueScore, false);
-        SetKickoffTeam(goalTeam);
+        ReplayRecorder.RecordGoal(team, redScore, blueScore, false);
+        SetKickoffTeam(team);
 
         if (blueScore >= 3)
         {

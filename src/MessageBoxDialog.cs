@@ -239,17 +239,16 @@ public class MessageBoxDialog : MonoBehaviour
     {
         KillTweens();
 
-        var targetBox = box;
         showHideSequence = DOTween.Sequence().SetUpdate(true);
         if (dimmerImg != null)
             showHideSequence.Join(dimmerImg.DOFade(0f, ANIMATION_DURATION));
 
-        showHideSequence.Join(targetBox.DOScale(0f, ANIMATION_DURATION).SetEase(Ease.InBack));
+        showHideSequence.Join(box.DOScale(0f, ANIMATION_DURATION).SetEase(Ease.InBack));
         // Box and dimmer are deactivated only when the fade-out completes.
         showHideSequence.OnComplete(() =>
         {
-            if (targetBox != null)
-                targetBox.gameObject.SetActive(false);
+            if (box != null)
+                box.gameObject.SetActive(false);
 
             if (dimmer != null)
                 dimmer.gameObject.SetActive(false);

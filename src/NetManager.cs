@@ -46,7 +46,7 @@ public class NetManager : NetworkManager
         // Set before stopping so OnClientDisconnect sees the stop as intentional and shows no
         // reconnect panel.
         MarkIntentionalClientDisconnect();
-        NetworkManager manager = NetworkManager.singleton != null ? NetworkManager.singleton : NetworkManager.singleton;
+        NetworkManager manager = NetworkManager.singleton;
         if (manager != null)
         {
             // A host runs both client and server, so it is stopped as one; otherwise only the

@@ -81,7 +81,7 @@ public class Puck : NetworkBehaviour
 		{
 			Vector3 worldMousePos = Camera.main.ScreenToWorldPoint(new Vector3(NetPlayer.curPosition.x, NetPlayer.curPosition.y, Camera.main.nearClipPlane));
 			// Convert world space position to local space position relative to this puck
-			lineEnd = (transform.InverseTransformPoint(worldMousePos));
+			lineEnd = transform.InverseTransformPoint(worldMousePos);
 			// clamp
 			float maxMag = GameManager.instance.puckDragClampMax;
 			// The aim offset is capped so the stretch factor below stays within 0 to 1.
@@ -298,8 +298,7 @@ public class Puck : NetworkBehaviour
 			dirToOriginalPos = Vector3.Slerp(dirToOrigin, dirToOriginalPos, maxResetAngleDeg / angle).normalized;
 		}
 
-		position = (position + dirToOriginalPos * 1.25f
-		          );
+		position = position + dirToOriginalPos * 1.25f;
 
 		Reset(position, duration);
 	}
